@@ -191,9 +191,12 @@ namespace Nano3AutotuneServices
                 Stop();
 
             // Any code other than INPROGRESS or PENDING ends the loop, including timeout, cancel,
-            // rejected and unavailable.
+            // rejected and unavailable, with no further request, so that code is the one returned.
             if (status != (byte)autotuneStates.SVC_AUTOTUNE_INPROGRESS && status != (byte)autotuneStates.SVC_AUTOTUNE_PENDING)
+            {
                 Stop();
+                return;
+            }
 
             if (status == (byte)autotuneStates.SVC_AUTOTUNE_INPROGRESS)
             {
@@ -203,8 +206,7 @@ namespace Nano3AutotuneServices
                 stopConfirm.ChangeFromString(this, "1");
             }
 
-            // Runs in the same step even after Stop() above, and overwrites status with this
-            // poll's result.
+            // Only a step that has not stopped the loop polls the drive.
             getAutotuneStatus();
         }
 
