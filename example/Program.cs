@@ -2,7 +2,6 @@
 // then runs the launcher on the root brick, as the host's menu does.
 using System;
 using System.Collections.Generic;
-using ArchitectureLayer.Architecture;
 using DD.FM.Architecture;
 using DD.ProtMgr.Architecture;
 using DD.SysDev.Architecture;
@@ -81,10 +80,10 @@ namespace Nano3AutotuneExample
         }
 
         /// <summary>Runs the launcher on the root brick and waits for it and for the loop it may start.</summary>
-        public static void Run(IDeviceBrick root)
+        public static void Run(DeviceBrick root)
         {
             root.ExecuteAsynchronousDeviceService("Nano3AutotuneLauncher", null);
-            ((DeviceBrick)root).Kernel.WaitServices();
+            root.Kernel.WaitServices();
         }
 
         /// <summary>The console as the host's dialogs: the result dialog only shows, the others read the user's answer.</summary>
