@@ -97,6 +97,12 @@ namespace Nano3AutotuneServices
         private Linker.ILinker PMLinker = null;
 
         /// <summary>
+        /// Held by the end of each step and by a stop that the user asks for, which comes on
+        /// another thread, so that a poll cannot overwrite the Cancelled code.
+        /// </summary>
+        private readonly object stepLock = new object();
+
+        /// <summary>
         /// Constructor
         /// </summary>
         /// <param name="serviceOwner"></param>
@@ -190,24 +196,27 @@ namespace Nano3AutotuneServices
             if (status == (byte)autotuneStates.SVC_AUTOTUNE_DONE)
                 Stop();
 
-            // Any code other than INPROGRESS or PENDING ends the loop, including timeout, cancel,
-            // rejected and unavailable, with no further request, so that code is the one returned.
-            if (status != (byte)autotuneStates.SVC_AUTOTUNE_INPROGRESS && status != (byte)autotuneStates.SVC_AUTOTUNE_PENDING)
+            lock (stepLock)
             {
-                Stop();
-                return;
-            }
+                // Any code other than INPROGRESS or PENDING ends the loop, including timeout, cancel,
+                // rejected and unavailable, with no further request, so that code is the one returned.
+                if (status != (byte)autotuneStates.SVC_AUTOTUNE_INPROGRESS && status != (byte)autotuneStates.SVC_AUTOTUNE_PENDING)
+                {
+                    Stop();
+                    return;
+                }
 
-            if (status == (byte)autotuneStates.SVC_AUTOTUNE_INPROGRESS)
-            {
-                // StopConfirm is 1 while the run is in progress. The manager sets it to 2 when the
-                // loop finishes.
-                ParametersManager.Valorizations.Attributes.UInt16Attribute stopConfirm = (ParametersManager.Valorizations.Attributes.UInt16Attribute)systemDevice.extraDataParametersManager.GetAttribute(_stopConfirmPath);
-                stopConfirm.ChangeFromString(this, "1");
-            }
+                if (status == (byte)autotuneStates.SVC_AUTOTUNE_INPROGRESS)
+                {
+                    // StopConfirm is 1 while the run is in progress. The manager sets it to 2 when the
+                    // loop finishes.
+                    ParametersManager.Valorizations.Attributes.UInt16Attribute stopConfirm = (ParametersManager.Valorizations.Attributes.UInt16Attribute)systemDevice.extraDataParametersManager.GetAttribute(_stopConfirmPath);
+                    stopConfirm.ChangeFromString(this, "1");
+                }
 
-            // Only a step that has not stopped the loop polls the drive.
-            getAutotuneStatus();
+                // Only a step that has not stopped the loop polls the drive.
+                getAutotuneStatus();
+            }
         }
 
         #endregion
@@ -354,8 +363,11 @@ namespace Nano3AutotuneServices
             // unless the device refuses the stop.
             if ((bool)newValue)
             {
-                status = (int)autotuneStates.SVC_AUTOTUNE_Cancelled;
-                stopAutotune();
+                lock (stepLock)
+                {
+                    status = (int)autotuneStates.SVC_AUTOTUNE_Cancelled;
+                    stopAutotune();
+                }
             }
         }
         #endregion

@@ -94,17 +94,31 @@ namespace Nano3AutotuneServices.Tests
         }
 
         [Theory]
-        [InlineData(false, 13, new byte[] { Start, Poll, Stop })]
-        [InlineData(true, 6, new byte[] { Start, Poll, Stop, Poll, Poll })]
-        public void StopAskedWhileTuningSendsAStop(bool refuseStop, byte expected, byte[] expectedRequests)
+        [InlineData(false, false, 13, new byte[] { Start, Poll, Stop })]
+        [InlineData(true, false, 6, new byte[] { Start, Poll, Stop, Poll, Poll })]
+        [InlineData(false, true, 13, new byte[] { Start, Poll, Stop })]
+        public void StopAskedWhileTuningSendsAStop(bool refuseStop, bool duringPoll, byte expected, byte[] expectedRequests)
         {
             if (refuseStop)
                 drive.Refused.Add(Stop);
             ManualResetEventSlim polled = new ManualResetEventSlim();
-            drive.Answered += (code, reply) => { if (code == Poll) polled.Set(); };
+            ManualResetEventSlim stopSent = new ManualResetEventSlim();
+            drive.Answered += (code, reply) =>
+            {
+                if (code == Stop)
+                    stopSent.Set();
+                // The user asks for the stop while the first poll's reply is on its way back.
+                if (code == Poll && duringPoll && !polled.IsSet)
+                {
+                    new Thread(() => Attribute<BooleanAttribute>(Program.StopAskedPath).Value = true).Start();
+                    stopSent.Wait(300);
+                }
+                if (code == Poll)
+                    polled.Set();
+            };
             onDialog = id =>
             {
-                if (id != "AutotuneWaitServiceId")
+                if (id != "AutotuneWaitServiceId" || duringPoll)
                     return;
                 Assert.True(polled.Wait(5000));
                 Thread.Sleep(20);
