@@ -115,11 +115,9 @@ namespace Nano3AutotuneServices
             // combined result.
             if (device.SynchronousServiceExists("Nano3AutotuneManager"))
             {
-                ExecSyncService wrapper = new ExecSyncService(device.ExecuteSynchronousDeviceService);
                 // Runs the confirmation dialog and may start the asynchronous loop. Element 0 of
                 // the reply is the success flag.
-                object run = (object[])device.ExecuteSynchronousDeviceService("Nano3AutotuneManager");
-                cmdResultRun = (object[])run;
+                cmdResultRun = device.ExecuteSynchronousDeviceService("Nano3AutotuneManager");
             }
             bool result = (bool)cmdResultRun[0];
 
