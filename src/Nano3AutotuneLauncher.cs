@@ -123,9 +123,9 @@ namespace Nano3AutotuneServices
 
             // Recurses through the whole device tree. &= does not short-circuit, so every
             // sub-device is visited even after a false result.
-            foreach (IDeviceBrick synchro in device.SubDevices.Values)
+            foreach (IDeviceBrick subDevice in device.SubDevices.Values)
             {
-                result &= LaunchAutotune(synchro);
+                result &= LaunchAutotune(subDevice);
             }
             return result;
         }
