@@ -265,7 +265,7 @@ namespace Nano3AutotuneServices
             {
                 // No reply at all. This code is not INPROGRESS or PENDING, so the first step stops
                 // the loop.
-                status = (int)autotuneStates.SVC_AUTOTUNE_SVCUNAVAILABLE;
+                status = (byte)autotuneStates.SVC_AUTOTUNE_SVCUNAVAILABLE;
                 //Error communication
             }
             else
@@ -276,7 +276,7 @@ namespace Nano3AutotuneServices
                 if (!(bool)command_result[0])
                 {
                     //capture error in status
-                    status = (int)autotuneStates.SVC_AUTOTUNE_REJECTED;
+                    status = (byte)autotuneStates.SVC_AUTOTUNE_REJECTED;
                 }
                 else
                 {
@@ -301,7 +301,7 @@ namespace Nano3AutotuneServices
                 if (!(bool)command_result[0])
                 {
                     //capture error in status
-                    autotune_result = (int)autotuneStates.SVC_AUTOTUNE_REJECTED;
+                    autotune_result = (byte)autotuneStates.SVC_AUTOTUNE_REJECTED;
 
                 }
                 else
@@ -312,16 +312,16 @@ namespace Nano3AutotuneServices
                 }
             }
 
-            if (autotune_result == (int)autotuneStates.SVC_AUTOTUNE_OK)
+            if (autotune_result == (byte)autotuneStates.SVC_AUTOTUNE_OK)
             {
                 this.Stop();
                 return;
             }
             // A refused stop means the drive is still tuning. Status returns to INPROGRESS so
             // polling continues, and the caller's timeout or cancel code is dropped.
-            if (autotune_result == (int)autotuneStates.SVC_AUTOTUNE_REJECTED)
+            if (autotune_result == (byte)autotuneStates.SVC_AUTOTUNE_REJECTED)
             {
-                status = (int)autotuneStates.SVC_AUTOTUNE_INPROGRESS;
+                status = (byte)autotuneStates.SVC_AUTOTUNE_INPROGRESS;
             }
 
         }
@@ -333,7 +333,7 @@ namespace Nano3AutotuneServices
 
             if (command_result == null)
             {
-                status = (int)autotuneStates.SVC_AUTOTUNE_SVCUNAVAILABLE;
+                status = (byte)autotuneStates.SVC_AUTOTUNE_SVCUNAVAILABLE;
                 //Error communication
             }
             else
@@ -343,7 +343,7 @@ namespace Nano3AutotuneServices
                 if (!(bool)command_result[0])
                 {
                     //capture error in status
-                    status = (int)autotuneStates.SVC_AUTOTUNE_FAILED;
+                    status = (byte)autotuneStates.SVC_AUTOTUNE_FAILED;
                 }
                 else
                 {
@@ -365,7 +365,7 @@ namespace Nano3AutotuneServices
             {
                 lock (stepLock)
                 {
-                    status = (int)autotuneStates.SVC_AUTOTUNE_Cancelled;
+                    status = (byte)autotuneStates.SVC_AUTOTUNE_Cancelled;
                     stopAutotune();
                 }
             }
